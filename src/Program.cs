@@ -8,7 +8,7 @@ using System.Runtime.InteropServices;
 // scarica solo quelli non aderenti, poi lancia ClassicUO per il SO corrente.
 // Cross-platform: un solo eseguibile per Win/Mac/Linux.
 
-const string PatchBase = "https://patch.shard.example";
+var PatchBase = Environment.GetEnvironmentVariable("PATCH_BASE") ?? "https://patch.shard.example";
 
 Console.OutputEncoding = System.Text.Encoding.UTF8;
 var root = AppContext.BaseDirectory;
