@@ -14,6 +14,7 @@ public class LauncherTests : IDisposable
     readonly string dir = Directory.CreateTempSubdirectory("launcher").FullName;
     string Patch => Path.Combine(dir, "patch");
     string App => Path.Combine(dir, "app");
+    Process? server;
 
     public LauncherTests()
     {
@@ -29,34 +30,29 @@ public class LauncherTests : IDisposable
             File.Copy(Path.Combine(AppContext.BaseDirectory, name), Path.Combine(App, name));
     }
 
-    public void Dispose() => Directory.Delete(dir, true);
-
-    sealed class PatchServer : IDisposable
+    public void Dispose()
     {
-        readonly Process process;
-        public readonly string Base;
+        server?.Kill();
+        Directory.Delete(dir, true);
+    }
 
-        public PatchServer(string patch)
+    // Starts the patch server stand-in on the copy of the patch and returns its address.
+    string Serve()
+    {
+        server = Process.Start(new ProcessStartInfo("python3", [Path.Combine(Stubs, "patch-server.py"), Patch, "0"])
         {
-            var psi = new ProcessStartInfo("python3") { RedirectStandardOutput = true };
-            psi.ArgumentList.Add(Path.Combine(Stubs, "patch-server.py"));
-            psi.ArgumentList.Add(patch);
-            psi.ArgumentList.Add("0");
-            process = Process.Start(psi)!;
-            Base = process.StandardOutput.ReadLine()!;
-        }
-
-        public void Dispose() => process.Kill();
+            RedirectStandardOutput = true
+        })!;
+        return server.StandardOutput.ReadLine()!;
     }
 
     // Reads until every writer of the output has closed it, the launched client included.
     (int Code, string Output) Run(string patchBase)
     {
-        var psi = new ProcessStartInfo("dotnet")
+        var psi = new ProcessStartInfo("dotnet", [Path.Combine(App, "Launcher.dll")])
         {
             RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true
         };
-        psi.ArgumentList.Add(Path.Combine(App, "Launcher.dll"));
         psi.Environment["PATCH_BASE"] = patchBase;
         using var process = Process.Start(psi)!;
         process.StandardInput.Close();
@@ -69,21 +65,21 @@ public class LauncherTests : IDisposable
     [Fact]
     public void SyncFetchesOnlyWhatDiffers()
     {
-        using var server = new PatchServer(Patch);
-        var (code, output) = Run(server.Base);
+        var patchBase = Serve();
+        var (code, output) = Run(patchBase);
         Assert.Equal(0, code);
         Assert.Contains("Ambiente sincronizzato.", output);
         foreach (var file in Directory.GetFiles(Patch, "*", SearchOption.AllDirectories))
             if (Path.GetFileName(file) != "manifest.json")
                 Assert.Equal(File.ReadAllBytes(file), File.ReadAllBytes(Path.Combine(App, Path.GetRelativePath(Patch, file))));
 
-        Assert.Contains("Da aggiornare: 0/", Run(server.Base).Output);
+        Assert.Contains("Da aggiornare: 0/", Run(patchBase).Output);
 
         var art = Path.Combine(App, "client", "art.mul");
         var bytes = File.ReadAllBytes(art);
         bytes[0] ^= 1;
         File.WriteAllBytes(art, bytes);
-        Assert.Contains("[1/1] client/art.mul", Run(server.Base).Output);
+        Assert.Contains("[1/1] client/art.mul", Run(patchBase).Output);
         Assert.Equal(File.ReadAllBytes(Path.Combine(Patch, "client", "art.mul")), File.ReadAllBytes(art));
     }
 
@@ -102,12 +98,12 @@ public class LauncherTests : IDisposable
     [Fact]
     public void PathLeavingTheFolderIsIgnored()
     {
-        using var server = new PatchServer(Patch);
+        var patchBase = Serve();
         var manifest = Path.Combine(Patch, "manifest.json");
         var json = JsonNode.Parse(File.ReadAllText(manifest))!;
         json["files"]!.AsArray().Insert(0, new JsonObject { ["path"] = "../x", ["size"] = 1, ["sha256"] = "00" });
         File.WriteAllText(manifest, json.ToJsonString());
-        var (_, output) = Run(server.Base);
+        var (_, output) = Run(patchBase);
         Assert.Contains("Percorso non valido nel manifest, ignorato: ../x", output);
         Assert.False(File.Exists(Path.Combine(dir, "x")));
         Assert.Contains("Ambiente sincronizzato.", output);
@@ -117,15 +113,40 @@ public class LauncherTests : IDisposable
     [Fact]
     public void DownloadThatFailsItsHashIsNotWritten()
     {
-        using var server = new PatchServer(Patch);
+        var patchBase = Serve();
         File.WriteAllText(Path.Combine(Patch, "client", "art.mul"), "contenuto cambiato");
         var art = Path.Combine(App, "client", "art.mul");
         Directory.CreateDirectory(Path.GetDirectoryName(art)!);
         File.WriteAllText(art, "copia locale");
-        var (code, output) = Run(server.Base);
+        var (code, output) = Run(patchBase);
         Assert.NotEqual(0, code);
         Assert.Contains("SHA-256 non corrispondente per client/art.mul", output);
         Assert.DoesNotContain("Ambiente sincronizzato.", output);
         Assert.Equal("copia locale", File.ReadAllText(art));
+    }
+
+    [Fact]
+    public void LaunchWritesSettingsAndStartsTheClient()
+    {
+        var patchBase = Serve();
+        var (code, output) = Run(patchBase);
+        Assert.Equal(0, code);
+        var cuo = Path.Combine(App, "cuo", "linux");
+        var settings = JsonNode.Parse(File.ReadAllText(Path.Combine(cuo, "settings.json")))!;
+        Assert.Equal(Path.Combine(App, "client"), (string?)settings["ultimaonlinedirectory"]);
+        Assert.Equal("203.0.113.10", (string?)settings["ip"]);
+        Assert.Equal(2593, (int)settings["port"]!);
+        Assert.Contains($"Cartella: {cuo}\n", output);
+    }
+
+    [Fact]
+    public void PatchWithoutTheClientForThisOsSaysSo()
+    {
+        Directory.Delete(Path.Combine(Patch, "cuo", "linux"), true);
+        var patchBase = Serve();
+        var (code, output) = Run(patchBase);
+        Assert.Equal(0, code);
+        Assert.Contains("ClassicUO per 'linux' non ancora nel patch", output);
+        Assert.False(File.Exists(Path.Combine(App, "cuo", "linux", "settings.json")));
     }
 }
