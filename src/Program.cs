@@ -81,14 +81,13 @@ if (toGet.Count > 0)
         {
             try
             {
-                var local = item.Local;
-                Directory.CreateDirectory(Path.GetDirectoryName(local)!);
+                Directory.CreateDirectory(Path.GetDirectoryName(item.Local)!);
                 var bytes = await http.GetByteArrayAsync($"{PatchBase}/{item.Path}");
                 // The hash is checked in memory before the write, so a bad download never replaces
                 // the local file. The exception faults this task and makes WhenAll throw.
                 if (!Convert.ToHexString(SHA256.HashData(bytes)).Equals(item.Sha, StringComparison.OrdinalIgnoreCase))
                     throw new InvalidDataException($"SHA-256 non corrispondente per {item.Path}");
-                await File.WriteAllBytesAsync(local, bytes);
+                await File.WriteAllBytesAsync(item.Local, bytes);
                 // Completion order is arbitrary, so the counters are updated atomically. n counts
                 // finished files, not their place in the manifest.
                 long d = Interlocked.Add(ref done, item.Size);
